@@ -1,0 +1,16 @@
+namespace ScamEscape.Core.Inventory;
+
+/// <summary>Why we found something - drives the mandatory explanation in the UI.</summary>
+public enum FindingKind
+{
+    /// <summary>A process is running right now.</summary>
+    RunningNow,
+    /// <summary>A Windows service is registered (may not be running).</summary>
+    WindowsService,
+    /// <summary>Found in an Uninstall registry entry.</summary>
+    InstalledProgram,
+    /// <summary>Set to start with Windows.</summary>
+    StartsWithWindows,
+    /// <summary>Just a file on disk - least reliable, shown last and labelled softly.</summary>
+    FileOnComputer
+}
