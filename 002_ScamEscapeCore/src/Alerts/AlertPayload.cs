@@ -14,7 +14,11 @@ public enum AlertType
     /// <summary>A known remote-control tool was installed or started.</summary>
     ToolInstalled,
     /// <summary>A harmless test alert.</summary>
-    Test
+    Test,
+    /// <summary>The person asked the family for help.</summary>
+    HelpRequested,
+    /// <summary>The family changed how ScamEscape protects this computer.</summary>
+    ProtectionSettingsChanged
 }
 
 /// <summary>What every contact is told. Deliberately detector-agnostic.</summary>

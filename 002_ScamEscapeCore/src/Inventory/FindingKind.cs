@@ -12,5 +12,11 @@ public enum FindingKind
     /// <summary>Set to start with Windows.</summary>
     StartsWithWindows,
     /// <summary>Just a file on disk - least reliable, shown last and labelled softly.</summary>
-    FileOnComputer
+    FileOnComputer,
+    /// <summary>The program file where only an administrator can remove it (ProgramData).</summary>
+    ProtectedFileOnComputer,
+    /// <summary>A folder of the program under Program Files.</summary>
+    ProgramFound,
+    /// <summary>A folder of the program's data under the user's AppData.</summary>
+    DataFolderFound
 }

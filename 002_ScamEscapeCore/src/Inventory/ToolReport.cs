@@ -2,15 +2,6 @@ using ScamEscape.Core.Catalog;
 
 namespace ScamEscape.Core.Inventory;
 
-public enum FindingKind
-{
-    FileOnComputer,
-    ProtectedFileOnComputer,
-    ProgramFound,
-    RunningNow,
-    DataFolderFound,
-}
-
 public sealed record Finding(FindingKind Kind, string Where);
 
 public sealed record ToolReport(RemoteTool Tool, IReadOnlyList<Finding> Findings)

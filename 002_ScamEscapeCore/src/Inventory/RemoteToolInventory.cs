@@ -1,0 +1,160 @@
+using System.Diagnostics;
+using Microsoft.Win32;
+using ScamEscape.Core.Catalog;
+using ScamEscape.Core.Native;
+
+namespace ScamEscape.Core.Inventory;
+
+/// <summary>
+/// "Check this computer": looks in every place a remote-control program leaves a trace and
+/// reports each catalogued tool, control and related, that left at least one. Nothing is changed;
+/// the family decides what to do with the result.
+/// </summary>
+public sealed class RemoteToolInventory(RemoteToolCatalog catalog)
+{
+    private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+
+    public IReadOnlyList<ToolReport> ScanThisComputer()
+    {
+        var findings = catalog.Tools.ToDictionary(t => t.Id, _ => new List<Finding>());
+        void Add(RemoteTool tool, FindingKind kind, string where)
+        {
+            var list = findings[tool.Id];
+            if (!list.Contains(new Finding(kind, where))) list.Add(new Finding(kind, where));
+        }
+
+        foreach (var p in Process.GetProcesses())
+        {
+            using (p)
+            {
+                string name;
+                try { name = p.ProcessName; }
+                catch (InvalidOperationException) { continue; } // exited mid-scan
+                var path = catalog.HasPathMarkers ? ProcessPaths.Get(p.Id) : null;
+                if (catalog.MatchProgram(name, path, included: true) is { } tool)
+                    Add(tool, FindingKind.RunningNow, name);
+            }
+        }
+
+        if (OperatingSystem.IsWindows())
+        {
+            using (var services = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services"))
+            {
+                foreach (var service in services?.GetSubKeyNames() ?? [])
+                {
+                    using var key = services!.OpenSubKey(service);
+                    if (catalog.MatchServiceFull(service, key?.GetValue("DisplayName") as string,
+                            key?.GetValue("ImagePath") as string, included: true) is { } tool)
+                        Add(tool, FindingKind.WindowsService, service);
+                }
+            }
+
+            foreach (var (hive, path) in RegistryPlaces(UninstallKey))
+            {
+                using var uninstall = hive.OpenSubKey(path);
+                foreach (var entry in uninstall?.GetSubKeyNames() ?? [])
+                {
+                    using var key = uninstall!.OpenSubKey(entry);
+                    if (key?.GetValue("DisplayName") is not string shown) continue;
+                    foreach (var tool in catalog.Tools.Where(t => t.InstallNames?.Any(n =>
+                                 shown.StartsWith(n, StringComparison.OrdinalIgnoreCase)) == true))
+                        Add(tool, FindingKind.InstalledProgram, shown);
+                }
+            }
+
+            foreach (var (hive, path) in RegistryPlaces(RunKey))
+            {
+                using var run = hive.OpenSubKey(path);
+                foreach (var value in run?.GetValueNames() ?? [])
+                {
+                    if (run!.GetValue(value) is not string command) continue;
+                    foreach (var tool in catalog.Tools.Where(t => t.Processes.Any(n =>
+                                 command.Contains(n + ".exe", StringComparison.OrdinalIgnoreCase))))
+                        Add(tool, FindingKind.StartsWithWindows, value);
+                }
+            }
+        }
+
+        string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        foreach (var tool in catalog.Tools)
+        {
+            var folders = FolderNames(tool);
+            foreach (var root in Known(Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86))
+                foreach (var folder in folders.Select(f => Path.Combine(root, f)).Where(Directory.Exists))
+                    Add(tool, FindingKind.ProgramFound, folder);
+
+            foreach (var root in Known(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData))
+                foreach (var folder in folders.Select(f => Path.Combine(root, f)).Where(Directory.Exists))
+                    Add(tool, FindingKind.DataFolderFound, folder);
+
+            foreach (var file in ProgramFiles(tool, [Downloads, Desktop]))
+                Add(tool, FindingKind.FileOnComputer, file);
+
+            if (programData.Length > 0)
+                foreach (var file in ProgramFiles(tool, [programData, .. folders.Select(f => Path.Combine(programData, f))]))
+                    Add(tool, FindingKind.ProtectedFileOnComputer, file);
+        }
+
+        return catalog.Tools.Where(t => findings[t.Id].Count > 0)
+            .Select(t => new ToolReport(t, findings[t.Id])).ToList();
+    }
+
+    /// <summary>The sentence on the check window's card for one finding.</summary>
+    public static string Describe(Finding finding) => finding.Kind switch
+    {
+        FindingKind.RunningNow => "Running right now",
+        FindingKind.WindowsService => $"Installed as a Windows service ({finding.Where})",
+        FindingKind.InstalledProgram => $"Listed in installed apps as {finding.Where}",
+        FindingKind.StartsWithWindows => "Set to start with Windows",
+        FindingKind.ProgramFound => $"Program folder: {finding.Where}",
+        FindingKind.DataFolderFound => $"Its settings folder in your account: {finding.Where}",
+        FindingKind.FileOnComputer when Downloads.Length > 0 && finding.Where.StartsWith(Downloads, StringComparison.OrdinalIgnoreCase)
+            => $"Program file in your Downloads: {finding.Where}",
+        FindingKind.FileOnComputer => $"Program file on your Desktop: {finding.Where}",
+        FindingKind.ProtectedFileOnComputer => $"Program file only an administrator can remove: {finding.Where}",
+        _ => finding.Where,
+    };
+
+    /// <summary>The user's Downloads folder; empty where the system has no user profile.</summary>
+    private static string Downloads =>
+        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) is { Length: > 0 } home ? Path.Combine(home, "Downloads") : "";
+
+    private static string Desktop => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+
+    /// <summary>The folder names a tool installs under: its name and the names it is installed as.</summary>
+    private static List<string> FolderNames(RemoteTool tool) =>
+        tool.InstallNames is { } names ? [tool.Name, .. names.Where(n => n != tool.Name)] : [tool.Name];
+
+    /// <summary>Only the special folders this system has: an empty path would combine into a relative one.</summary>
+    private static IEnumerable<string> Known(params Environment.SpecialFolder[] folders) =>
+        folders.Select(Environment.GetFolderPath).Where(p => p.Length > 0).Distinct();
+
+    /// <summary>The tool's program files (a process name + ".exe") at the top of these folders.</summary>
+    private static IEnumerable<string> ProgramFiles(RemoteTool tool, IEnumerable<string> folders)
+    {
+        var wanted = tool.Processes.Select(p => p + ".exe").ToHashSet(StringComparer.OrdinalIgnoreCase);
+        return folders.Where(f => f.Length > 0).SelectMany(SafeFiles).Where(f => wanted.Contains(Path.GetFileName(f)));
+    }
+
+    // A folder that vanished or can't be read is a folder we simply don't look in.
+    private static string[] SafeFiles(string dir)
+    {
+        try
+        {
+            return Directory.Exists(dir) ? Directory.GetFiles(dir) : [];
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return [];
+        }
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static IEnumerable<(RegistryKey Hive, string Path)> RegistryPlaces(string path) =>
+    [
+        (Registry.LocalMachine, path),
+        (Registry.LocalMachine, path.Replace(@"SOFTWARE\", @"SOFTWARE\WOW6432Node\")),
+        (Registry.CurrentUser, path),
+    ];
+}
