@@ -48,7 +48,7 @@ public sealed class CommandHandler
             case "escapeAlerts":   // only tells the family; nothing is stopped
             {
                 log.LogWarning("ESCAPE: telling the family");
-                var report = await relay.DeliverEverythingAsync(Core.Alerts.AlertType.RemoteControlStopped, FamilyAlertDeadline, ct);
+                var report = await relay.DeliverEverythingAsync(Core.Alerts.AlertType.EscapePressed, FamilyAlertDeadline, ct);
                 return new IpcResponse { Ok = true, Alerts = report };
             }
 
@@ -264,7 +264,7 @@ public sealed class CommandHandler
         catch (Exception ex) { log.LogError(ex, "Stopping remote tools failed"); stopped = new(); }
 
         AlertReport alert;
-        try { alert = await relay.DeliverEverythingAsync(Core.Alerts.AlertType.RemoteControlStopped, FamilyAlertDeadline, ct); }
+        try { alert = await relay.DeliverEverythingAsync(Core.Alerts.AlertType.EscapePressed, FamilyAlertDeadline, ct); }
         catch (Exception ex)
         {
             log.LogWarning("Escape alert failed: {Error}", ex.Message);

@@ -44,7 +44,7 @@ public sealed class PipeServer(CommandHandler handler, ILogger<PipeServer> log) 
                 // The ACL is applied at creation, so the first instance already carries it and no
                 // client can connect under default security.
                 pipe = NamedPipeServerStreamAcl.Create(
-                    IpcConstants.PipeName,
+                    IpcClient.PipeName,
                     PipeDirection.InOut,
                     // Several apps each hold a connection open at once.
                     NamedPipeServerStream.MaxAllowedServerInstances,
@@ -58,7 +58,7 @@ public sealed class PipeServer(CommandHandler handler, ILogger<PipeServer> log) 
             {
                 // Non-Windows builds get no ACL and no session lookup beyond what ClientSessionId
                 // can find.
-                pipe = new NamedPipeServerStream(IpcConstants.PipeName, PipeDirection.InOut,
+                pipe = new NamedPipeServerStream(IpcClient.PipeName, PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             }
@@ -154,6 +154,8 @@ public sealed class PipeServer(CommandHandler handler, ILogger<PipeServer> log) 
         }
         catch (ArgumentException) { }
         catch (InvalidOperationException) { }
+        // kernel32 isn't there off Windows.
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
         return -1;
     }
 

@@ -48,7 +48,8 @@ static class Program
             // service.
             var builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(o => o.ServiceName = "ScamEscapeService");
-        builder.Logging.AddEventLog(o => o.SourceName = "ScamEscape");
+        if (OperatingSystem.IsWindows())
+            builder.Logging.AddEventLog(o => o.SourceName = "ScamEscape");
 
         builder.Services.AddSingleton(RemoteToolCatalog.LoadEmbedded());
         builder.Services.AddSingleton<ProtectionStore>();

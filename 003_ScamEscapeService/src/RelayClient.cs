@@ -156,7 +156,7 @@ public sealed class RelayClient(ProtectionStore store, ILogger<RelayClient> log)
         string key = $"{type}:";
         bool delivered;
         // The key here is "type:" with nothing after the colon, which is the same key
-        // SendCoreAsync builds when detail is null, since $"{type}:{null}" gives "Escaped:". A
+        // SendCoreAsync builds when detail is null, since $"{type}:{null}" gives "EscapePressed:". A
         // null-detail send of the same type accepted in the last 30 minutes therefore counts as
         // delivered, and no second copy goes out.
         lock (_lock) delivered = _recent.TryGetValue(key, out DateTimeOffset at) && DateTimeOffset.UtcNow - at < TimeSpan.FromMinutes(30);
@@ -215,7 +215,7 @@ public sealed class RelayClient(ProtectionStore store, ILogger<RelayClient> log)
         if (type != AlertType.HelpRequested
             && (!settings.AlertsEnabled || !settings.Contacts.Any(c => c.Verified))) return false;
         // Escape alerts and help requests go out even before activation.
-        if (!settings.IsActivated && type is not AlertType.Escaped and not AlertType.HelpRequested) return false;
+        if (!settings.IsActivated && type is not AlertType.EscapePressed and not AlertType.HelpRequested) return false;
         // IsReady needs both an address and a saved token, so alerts sent before sign-up return
         // false and are not queued.
         if (!IsReady) return false; // nothing set up to use
@@ -264,7 +264,7 @@ public sealed class RelayClient(ProtectionStore store, ILogger<RelayClient> log)
             // while the loop runs. Alerts go oldest first.
             foreach (PendingAlert pending in store.State.PendingAlerts.OrderBy(p => p.At).ToList())
             {
-                TimeSpan maxAge = pending.Type == AlertType.Escaped ? MaxPendingEscapeAge : MaxPendingAge;
+                TimeSpan maxAge = pending.Type == AlertType.EscapePressed ? MaxPendingEscapeAge : MaxPendingAge;
                 // An alert past its age limit is dropped without a send. For example, a non-escape
                 // alert queued 25 hours ago is over the 24-hour limit.
                 if (DateTimeOffset.UtcNow - pending.At > maxAge) { Dequeue(pending); continue; }

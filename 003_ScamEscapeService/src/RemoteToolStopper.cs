@@ -44,6 +44,9 @@ public sealed partial class RemoteToolStopper
 	public IReadOnlyList<RemoteToolService> FindToolServices()
 	{
 		var found = new List<RemoteToolService>();
+		// The service control manager is Windows'; elsewhere there are no services to find.
+		if( !OperatingSystem.IsWindows() )
+			return found;
 		foreach( var svc in ServiceController.GetServices() )
 		{
 			using( svc )

@@ -84,7 +84,7 @@ public sealed class ToolInstallWatcher(
             // The alert is fire-and-forget so a slow relay never delays the scan; trusted tools
             // are still logged and surfaced to the app.
             if (!store.ActiveTrustedToolIds().Contains(tool.Id))
-                _ = relay.SendAlertAsync(ScamEscape.Core.Alerts.AlertType.ScamToolConnect, tool.Name);
+                _ = relay.SendAlertAsync(ScamEscape.Core.Alerts.AlertType.ToolInstalled, tool.Name);
         }
     }
 }
