@@ -156,7 +156,7 @@ internal sealed class ProtectionMonitor
             {
                 // Not activated yet: only record the baseline, never warn.
                 _banner.Update(RemoteAssessment.Clear);
-                if (_last.Level != RemoteLevel.Nothing)
+                if (_last.Level != RemoteLevel.None)
                 {
                     _last = RemoteAssessment.Clear;
                     StatusChanged?.Invoke();
@@ -170,11 +170,11 @@ internal sealed class ProtectionMonitor
 
             _banner.Update(assessment);
 
-            if (assessment.Level == RemoteLevel.RemoteSession && !assessment.AllTrusted)
+            if (assessment.Level == RemoteLevel.Active && !assessment.AllTrusted)
             {
                 // Alerts the service only when the session starts or its tool list changes, not
                 // every two seconds.
-                if (_last.Level != RemoteLevel.RemoteSession || _last.ToolList != assessment.ToolList)
+                if (_last.Level != RemoteLevel.Active || _last.ToolList != assessment.ToolList)
                 {
                     Log.Warn("Remote session detected: " + assessment.ToolList);
                     ServiceLink.Alert(AlertType.RemoteSession, assessment.ToolList);
@@ -365,7 +365,7 @@ internal sealed class ProtectionMonitor
         }
 
         // Remote control + bank tab in front.
-        if (assessment.Level == RemoteLevel.RemoteSession && !assessment.AllTrusted && bankForeground)
+        if (assessment.Level == RemoteLevel.Active && !assessment.AllTrusted && bankForeground)
         {
             ShowBankWarning("remote+bank",
                 "Someone is controlling this computer (" + assessment.ToolList +
@@ -385,7 +385,7 @@ internal sealed class ProtectionMonitor
         _lastBankWarning[reason] = DateTimeOffset.UtcNow;
 
         Log.Warn("Bank page warning: " + reason);
-        ServiceLink.Alert(AlertType.BankPageAttack, null);
+        ServiceLink.Alert(AlertType.BankPageTampering, null);
         _openWarning = MessageWindow.Open(
             "Stop — the balance on this screen may be fake",
             "Someone may be changing what your bank page shows. Scammers do this to make it " +

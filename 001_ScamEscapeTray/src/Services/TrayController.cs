@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
+using System.Windows.Forms;
 
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
@@ -202,15 +203,15 @@ internal sealed class TrayController : IDisposable
 		{
 			_ when status is { Activated: false } => "Setup mode — not switched on yet",
 			_ when status?.HelperViewUntil is { } until => $"Your helper can see ScamEscape until {until.ToLocalTime():h:mm tt}",
-			RemoteLevel.Unsafe => remote.AllTrusted
+			RemoteLevel.Active => remote.AllTrusted
 				? "Trusted helper connected: " + remote.ToolList
 				: "⚠ Someone is connected: " + remote.ToolList,
-			RemoteLevel.Warning => "Remote-control program running: " + remote.ToolList,
+			RemoteLevel.Watch => "Remote-control program running: " + remote.ToolList,
 			_ => "ScamEscape is protecting you"
 		};
 		_statusItem.Text = text;
 
-		var tip = remote.Level == RemoteLevel.Unsafe && !remote.AllTrusted
+		var tip = remote.Level == RemoteLevel.Active && !remote.AllTrusted
 			? "ScamEscape — someone is connected remotely"
 			: "ScamEscape — press Ctrl+Alt+E to escape";
 		// NotifyIcon.Text throws on more than 63 characters, so longer tips are cut to fit.

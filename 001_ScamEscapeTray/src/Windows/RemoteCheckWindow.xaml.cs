@@ -174,7 +174,7 @@ public partial class RemoteCheckWindow : Window
         FilesButton.Visibility = control.Any(r => r.Files.Any()) ? Visibility.Visible : Visibility.Collapsed;
         // Unlike the other two buttons, this checks every report, including related ones, since
         // any of them may have an entry in installed apps.
-        AppsButton.Visibility = reports.Any(r => r.Findings.Any(f => f.Kind == FindingKind.AppsEntry)) ? Visibility.Visible : Visibility.Collapsed;
+        AppsButton.Visibility = reports.Any(r => r.Findings.Any(f => f.Kind == FindingKind.InstalledProgram)) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>
@@ -186,7 +186,7 @@ public partial class RemoteCheckWindow : Window
         // Connected is reported only when the monitor's latest assessment names this tool. That
         // check comes before the running check, so an active connection is never shown as merely
         // running.
-        if (latest.Level == RemoteLevel.Connected && latest.ToolIds.Contains(report.Tool.Id))
+        if (latest.Level == RemoteLevel.Active && latest.ToolIds.Contains(report.Tool.Id))
             return ("● Someone is connected through this right now", "Danger");
         if (report.IsRunning)
             return ("Running now — nobody seems to be connected", "Caution");
@@ -220,7 +220,7 @@ public partial class RemoteCheckWindow : Window
 
             // Process findings are left out because the status line above already says whether the
             // program is running.
-            foreach (Finding f in report.Findings.Where(f => f.Kind != FindingKind.Process))
+            foreach (Finding f in report.Findings.Where(f => f.Kind != FindingKind.RunningNow))
                 body.Children.Add(new TextBlock
                 {
                     Text = "• " + RemoteToolInventory.Describe(f),
