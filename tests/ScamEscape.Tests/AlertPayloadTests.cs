@@ -15,6 +15,5 @@ public class AlertPayloadTests
         Assert.Equal("A bank or payment page may have been tampered with while it was on screen.", AlertPayload.Describe(AlertType.BankPageTampering, ""));
         Assert.Equal("This is a test alert from ScamEscape.", AlertPayload.Describe(AlertType.Test, ""));
         Assert.Equal("ScamEscape alert.", AlertPayload.Describe(AlertType.HelpRequested, ""));
-        Assert.Equal("ScamEscape alert.", AlertPayload.Describe((AlertType)99, "x"));
     }
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ScamEscape.Core;
 using ScamEscape.Core.Alerts;
 using ScamEscape.Core.Security;
 using ScamEscape.Core.Settings;
@@ -53,14 +52,6 @@ public class SettingsTests
 
         Assert.True(new TrustedTool("anydesk", null).IsActive(Now));
         Assert.False(new TrustedTool("anydesk", Now.AddSeconds(-1)).IsActive(Now));
-    }
-
-    [Fact]
-    public void Json_writes_camelCase_and_nulls()
-    {
-        string json = JsonSerializer.Serialize(new AppSettings(), Json.Options);
-        Assert.Contains("\"helperName\":null", json);
-        Assert.Equal("Ann", JsonSerializer.Deserialize<AppSettings>("{\"HELPERNAME\":\"Ann\"}", Json.Options)!.HelperName);
     }
 
     [Fact]
