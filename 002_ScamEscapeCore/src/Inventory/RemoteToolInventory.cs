@@ -20,8 +20,8 @@ public sealed class RemoteToolInventory(RemoteToolCatalog catalog)
         var findings = catalog.Tools.ToDictionary(t => t.Id, _ => new List<Finding>());
         void Add(RemoteTool tool, FindingKind kind, string where)
         {
-            var list = findings[tool.Id];
-            if (!list.Contains(new Finding(kind, where))) list.Add(new Finding(kind, where));
+            var finding = new Finding(kind, where);
+            if (!findings[tool.Id].Contains(finding)) findings[tool.Id].Add(finding);
         }
 
         foreach (var p in Process.GetProcesses())
