@@ -16,7 +16,7 @@ public sealed class RemoteToolCatalog(IReadOnlyList<RemoteTool> tools)
     public IEnumerable<RemoteTool> ControlTools => Tools.Where(t => t.IsControl);
 
     /// <summary>Whether any tool is recognised by where its program lives, so paths are worth looking up.</summary>
-    public bool HasPathMarkers => Tools.Any(t => t.PathMarkers is { Count: > 0 });
+    public bool HasPathMarkers { get; } = tools.Any(t => t.PathMarkers is { Count: > 0 });
 
     public static RemoteToolCatalog LoadEmbedded()
     {
