@@ -76,23 +76,28 @@ public sealed class RemoteToolInventory(RemoteToolCatalog catalog)
             }
         }
 
+        // The special folders and the files at the top of the shared ones are read once, not per tool.
         string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        var programRoots = Known(Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86).ToList();
+        var dataRoots = Known(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData).ToList();
+        string[] userFiles = [.. SafeFiles(Downloads), .. SafeFiles(Desktop)];
+        string[] programDataFiles = SafeFiles(programData);
         foreach (var tool in catalog.Tools)
         {
             var folders = FolderNames(tool);
-            foreach (var root in Known(Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86))
+            foreach (var root in programRoots)
                 foreach (var folder in folders.Select(f => Path.Combine(root, f)).Where(Directory.Exists))
                     Add(tool, FindingKind.ProgramFound, folder);
 
-            foreach (var root in Known(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData))
+            foreach (var root in dataRoots)
                 foreach (var folder in folders.Select(f => Path.Combine(root, f)).Where(Directory.Exists))
                     Add(tool, FindingKind.DataFolderFound, folder);
 
-            foreach (var file in ProgramFiles(tool, [Downloads, Desktop]))
+            foreach (var file in ProgramFiles(tool, userFiles))
                 Add(tool, FindingKind.FileOnComputer, file);
 
             if (programData.Length > 0)
-                foreach (var file in ProgramFiles(tool, [programData, .. folders.Select(f => Path.Combine(programData, f))]))
+                foreach (var file in ProgramFiles(tool, [.. programDataFiles, .. folders.SelectMany(f => SafeFiles(Path.Combine(programData, f)))]))
                     Add(tool, FindingKind.ProtectedFileOnComputer, file);
         }
 
@@ -130,11 +135,11 @@ public sealed class RemoteToolInventory(RemoteToolCatalog catalog)
     private static IEnumerable<string> Known(params Environment.SpecialFolder[] folders) =>
         folders.Select(Environment.GetFolderPath).Where(p => p.Length > 0).Distinct();
 
-    /// <summary>The tool's program files (a process name + ".exe") at the top of these folders.</summary>
-    private static IEnumerable<string> ProgramFiles(RemoteTool tool, IEnumerable<string> folders)
+    /// <summary>The tool's program files (a process name + ".exe") among these files.</summary>
+    private static IEnumerable<string> ProgramFiles(RemoteTool tool, IEnumerable<string> files)
     {
         var wanted = tool.Processes.Select(p => p + ".exe").ToHashSet(StringComparer.OrdinalIgnoreCase);
-        return folders.Where(f => f.Length > 0).SelectMany(SafeFiles).Where(f => wanted.Contains(Path.GetFileName(f)));
+        return files.Where(f => wanted.Contains(Path.GetFileName(f)));
     }
 
     // A folder that vanished or can't be read is a folder we simply don't look in.
@@ -142,7 +147,8 @@ public sealed class RemoteToolInventory(RemoteToolCatalog catalog)
     {
         try
         {
-            return Directory.Exists(dir) ? Directory.GetFiles(dir) : [];
+            // An empty path (a special folder this system lacks) is never read as a relative one.
+            return dir.Length > 0 && Directory.Exists(dir) ? Directory.GetFiles(dir) : [];
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
