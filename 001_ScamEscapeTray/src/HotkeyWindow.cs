@@ -11,7 +11,7 @@ namespace ScamEscape.Tray;
 internal sealed class HotkeyWindow : IDisposable
 {
     private const int WM_HOTKEY = 0x0312;
-    private const uint MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_WIN = 0x8, MOD_NOREPEAT = 0x4000;
+    private const uint MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_NOREPEAT = 0x4000;
     private const int EscapeId = 1, AlternateId = 2;
 
     [DllImport("user32.dll", SetLastError = true)]
@@ -49,10 +49,10 @@ internal sealed class HotkeyWindow : IDisposable
         {
             switch (part.ToLowerInvariant())
             {
-                case "ctrl" or "control": modifiers |= MOD_CONTROL; break;
+                case "ctrl": modifiers |= MOD_CONTROL; break;
                 case "alt": modifiers |= MOD_ALT; break;
                 case "shift": modifiers |= MOD_SHIFT; break;
-                case "win" or "windows": modifiers |= MOD_WIN; break;
+                case [>= '0' and <= '9']: key = Key.D0 + (part[0] - '0'); break;
                 default:
                     if (!Enum.TryParse(part, ignoreCase: true, out key)) key = Key.None;
                     break;

@@ -155,7 +155,7 @@ public sealed class PipeServer(CommandHandler handler, ILogger<PipeServer> log) 
         catch (ArgumentException) { }
         catch (InvalidOperationException) { }
         // kernel32 isn't there off Windows.
-        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
+        catch (DllNotFoundException) { }
         return -1;
     }
 

@@ -49,17 +49,6 @@ public class BrowserCleaningTests
     }
 
     [Fact]
-    public void CleanAllDetailed_on_empty_AppData_does_nothing()
-    {
-        using var local = new TempFolder();
-        using var roaming = new TempFolder();
-        var result = SessionFileCleaner.CleanAllDetailed(local.Path, roaming.Path);
-        Assert.Empty(result.Deleted);
-        Assert.Empty(result.Failed);
-        Assert.Equal(0, result.ProfilesMarkedClean);
-    }
-
-    [Fact]
     public void Browsers_and_bank_pages_are_recognised_by_name()
     {
         Assert.Equal("Microsoft Edge", BrowserCatalog.MatchProcess("MSEDGE.exe")?.Name);

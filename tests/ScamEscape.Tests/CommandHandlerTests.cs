@@ -124,16 +124,16 @@ public class CommandHandlerTests
     }
 
     [Fact]
-    public void Turning_back_on_touches_only_the_adapters_the_service_turned_off()
+    public async Task Turning_back_on_touches_only_the_adapters_the_service_turned_off()
     {
         using var service = new ServiceHarness();
         string up = File.ReadAllLines("/proc/net/dev").Skip(2).Select(l => l.Split(':')[0].Trim()).First(n => n != "lo");
         service.Store.UpdateState(s => s with { DisabledAdapters = [up, "gone0"] });
 
-        Assert.Equal((1, 1), service.Network.TurnOn());
+        var on = await service.Send(new() { Cmd = "networkOn" });
+        Assert.Equal("1 network adapter(s) could not be turned back on.", on.Error);
         Assert.Equal(["gone0"], service.Store.State.DisabledAdapters);
         Assert.Equal([up + "=enabled"], File.ReadAllLines(service.NetshState));
-        Assert.True(service.Network.IsOffByUs);
     }
 
     [Fact]

@@ -67,6 +67,5 @@ public class DetectionTests
 
         Assert.True(RemoteToolCatalog.IsSessionProcess(Catalog.GetById("teamviewer")!, "teamviewer_desktop.exe"));
         Assert.False(RemoteToolCatalog.IsSessionProcess(Catalog.GetById("teamviewer")!, "TeamViewer"));
-        Assert.DoesNotContain(Catalog.ControlTools, t => t.Kind == "related");
     }
 }

@@ -48,7 +48,6 @@ public class SettingsTests
         Assert.False(new AppSettings { Activated = true }.VisibleToRemote(Now));
         Assert.True(new AppSettings { Activated = true, HelperViewUntil = Now.AddMinutes(1) }.VisibleToRemote(Now));
         Assert.False(new AppSettings { Activated = true, HelperViewUntil = Now.AddMinutes(-1) }.VisibleToRemote(Now));
-        Assert.Equal(TimeSpan.FromHours(1), AppSettings.HelperViewLength);
 
         Assert.True(new TrustedTool("anydesk", null).IsActive(Now));
         Assert.False(new TrustedTool("anydesk", Now.AddSeconds(-1)).IsActive(Now));

@@ -28,7 +28,7 @@ public static class HelpContact
     {
         if (string.IsNullOrWhiteSpace(phone)) return null;
         string trimmed = phone.Trim();
-        if (!trimmed.All(c => char.IsAsciiDigit(c) || " +()-.".Contains(c)) || trimmed.Count(char.IsAsciiDigit) < 3)
+        if (!trimmed.All(c => char.IsAsciiDigit(c) || " +()-.".Contains(c)))
             throw new FormatException("The helper’s phone number can only have digits, spaces and + ( ) -.");
         return trimmed;
     }
