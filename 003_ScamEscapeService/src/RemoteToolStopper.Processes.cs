@@ -21,7 +21,7 @@ public sealed partial class RemoteToolStopper
 				try { name = p.ProcessName; }
 				catch( InvalidOperationException ) { continue; }	// exited mid-scan
 
-				var tool = _catalog.MatchProgram( name, ProcessPaths.Get( p.Id ), included: false );
+				var tool = _catalog.MatchProgram( name, _catalog.HasPathMarkers ? ProcessPaths.Get( p.Id ) : null, included: false );
 				if( tool is null || !Included( tool ) )
 					continue;
 				try

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using ScamEscape.Core.Catalog;
+using ScamEscape.Core.Detection;
 using ScamEscape.Core.Ipc;
 using ScamEscape.Tray.Services;
 
@@ -83,7 +84,7 @@ public partial class SettingsWindow : Window
             });
         foreach (var trusted in status.TrustedTools)
         {
-            string name = _catalog.GetById(trusted.ToolId)?.Name ?? (trusted.ToolId == "rdp" ? "Remote Desktop" : trusted.ToolId);
+            string name = _catalog.GetById(trusted.ToolId)?.Name ?? (trusted.ToolId == RemoteSessionAssessor.RdpToolId ? "Remote Desktop" : trusted.ToolId);
             var row = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             row.Children.Add(new TextBlock
             {

@@ -1,3 +1,5 @@
+using ScamEscape.Core.Catalog;
+
 namespace ScamEscape.Core.Browsers;
 
 /// <summary>
@@ -27,7 +29,7 @@ public static class BrowserCatalog
     /// <summary>The browser a process belongs to, ignoring case and a trailing ".exe".</summary>
     public static BrowserInfo? MatchProcess(string processName)
     {
-        string name = processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? processName[..^4] : processName;
+        string name = RemoteToolCatalog.StripExe(processName);
         return All.FirstOrDefault(b => b.ProcessNames.Contains(name, StringComparer.OrdinalIgnoreCase));
     }
 }

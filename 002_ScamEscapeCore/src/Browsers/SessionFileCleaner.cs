@@ -222,7 +222,7 @@ public static partial class SessionFileCleaner
         }
     }
 
-    private static IEnumerable<string> SafeEnumerateFiles(string dir)
+    internal static IEnumerable<string> SafeEnumerateFiles(string dir)
     {
         try
         {

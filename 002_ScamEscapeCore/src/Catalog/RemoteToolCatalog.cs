@@ -67,7 +67,8 @@ public sealed class RemoteToolCatalog(IReadOnlyList<RemoteTool> tools)
     private static bool Same(string a, string b) =>
         string.Equals(StripExe(a), StripExe(b), StringComparison.OrdinalIgnoreCase);
 
-    private static string StripExe(string name) =>
+    /// <summary>The name without a trailing ".exe", in any case.</summary>
+    internal static string StripExe(string name) =>
         name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name[..^4] : name;
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Microsoft.Win32;
+using ScamEscape.Core.Browsers;
 using ScamEscape.Core.Catalog;
 using ScamEscape.Core.Native;
 
@@ -81,7 +82,7 @@ public sealed class RemoteToolInventory(RemoteToolCatalog catalog)
         var programRoots = Known(Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86).ToList();
         var dataRoots = Known(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolder.LocalApplicationData).ToList();
         string[] userFiles = [.. SafeFiles(Downloads), .. SafeFiles(Desktop)];
-        string[] programDataFiles = SafeFiles(programData);
+        string[] programDataFiles = [.. SafeFiles(programData)];
         foreach (var tool in catalog.Tools)
         {
             var folders = FolderNames(tool);
@@ -142,19 +143,10 @@ public sealed class RemoteToolInventory(RemoteToolCatalog catalog)
         return files.Where(f => wanted.Contains(Path.GetFileName(f)));
     }
 
-    // A folder that vanished or can't be read is a folder we simply don't look in.
-    private static string[] SafeFiles(string dir)
-    {
-        try
-        {
-            // An empty path (a special folder this system lacks) is never read as a relative one.
-            return dir.Length > 0 && Directory.Exists(dir) ? Directory.GetFiles(dir) : [];
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return [];
-        }
-    }
+    // A folder that is missing or can't be read is a folder we simply don't look in; an empty path
+    // (a special folder this system lacks) is never read as a relative one.
+    private static IEnumerable<string> SafeFiles(string dir) =>
+        dir.Length > 0 ? SessionFileCleaner.SafeEnumerateFiles(dir) : [];
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private static IEnumerable<(RegistryKey Hive, string Path)> RegistryPlaces(string path) =>
