@@ -13,7 +13,10 @@ internal static class BrowserCloser
     /// <summary>Names of the browsers currently running, without stopping anything.</summary>
     public static List<string> RunningBrowsers()
     {
-        return BrowserProcesses().Select(p => p.Info.Name).Distinct().ToList();
+        var found = BrowserProcesses();
+        // Only the names are needed, so the handles opened during enumeration are released here.
+        foreach (var f in found) f.Process.Dispose();
+        return found.Select(p => p.Info.Name).Distinct().ToList();
     }
 
     /// <summary>

@@ -31,8 +31,8 @@ public partial class NextStepsWindow : Window
         _open = window;
 
         // A null summary means there was no escape, so the page shows general guidance in calm
-        // colours. A second call on a reused window keeps whatever heading and colours were set
-        // before.
+        // colours. An escape's summary gets the heading and colours the page starts with, so a
+        // reused guidance page does not keep its calm ones.
         if (summary is null)
         {
             window.Heading.Text = "If you think you’re being scammed";
@@ -42,6 +42,9 @@ public partial class NextStepsWindow : Window
         }
         else
         {
+            window.Heading.Text = "You’re safe now";
+            window.Heading.Foreground = (Brush)window.FindResource("Safe");
+            window.Stripe.Background = (Brush)window.FindResource("Safe");
             window.Summary.Text = summary;
         }
 

@@ -33,13 +33,14 @@ public partial class PinWindow : Window
         // from starting.
         if (!OkButton.IsEnabled) return;
         OkButton.IsEnabled = false;
-        var error = await _check(Pin.Password);
+        // The PIN is read once, before the await: the box can still be typed in while the check
+        // runs, and only the PIN that was checked may be handed back.
+        var pin = Pin.Password;
+        var error = await _check(pin);
         OkButton.IsEnabled = true;
         if (error is null)
         {
-            // The password is read again here after the await. It is not cleared or edited on this
-            // path, so it still matches what was checked.
-            AcceptedPin = Pin.Password;
+            AcceptedPin = pin;
             Close();
         }
         else

@@ -331,8 +331,9 @@ public partial class RemoteCheckWindow : Window
         {
             // Skips files removed since the scan, rather than opening Explorer on a missing path.
             if (!File.Exists(file)) continue;
-            // /select opens Explorer with the file highlighted, so it's shown, not run.
-            Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{file}\"") { UseShellExecute = false });
+            // /select opens Explorer with the file highlighted, so it's shown, not run. Explorer's
+            // process handle is not needed, so it is released at once.
+            Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{file}\"") { UseShellExecute = false })?.Dispose();
         }
     }
 
