@@ -76,6 +76,13 @@ public sealed class PipeServer(CommandHandler handler, ILogger<PipeServer> log) 
                 await pipe.DisposeAsync();
                 return;
             }
+            catch (IOException)
+            {
+                // A client that connected and left at once breaks only this instance; it is
+                // disposed and the loop goes on waiting for the next client.
+                await pipe.DisposeAsync();
+                continue;
+            }
 
             // Serve concurrently. Never await the handler inline here.
             _ = Task.Run(() => ServeAsync(pipe, stoppingToken));

@@ -103,13 +103,16 @@ public sealed partial class RemoteToolStopper
 		try
 		{
 			using var sc = new ServiceController( name );
-			// Start is called only if the service is fully Stopped. A service already running or
-			// pending is left alone, and the message is logged either way.
+			// A service still stopping (StopOnly does not wait for one found stop-pending) is waited
+			// for, so its start is not skipped. A service already running or start-pending is left
+			// alone, and the message is logged either way.
+			if( sc.Status == ServiceControllerStatus.StopPending )
+				sc.WaitForStatus( ServiceControllerStatus.Stopped, TimeSpan.FromSeconds( 30 ) );
 			if( sc.Status == ServiceControllerStatus.Stopped )
 				sc.Start();
 			_log.LogInformation( "Restarted trusted service {Service} after disconnecting its session", name );
 		}
-		catch( Exception ex ) when( ex is InvalidOperationException or Win32Exception )
+		catch( Exception ex ) when( ex is InvalidOperationException or Win32Exception or System.ServiceProcess.TimeoutException )
 		{
 			_log.LogWarning( "Could not restart trusted service {Service}: {Error}", name, ex.Message );
 		}
