@@ -3,7 +3,6 @@ using System.Windows;
 using ScamEscape.Core.Ipc;
 using ScamEscape.Tray.Native;
 
-using IpcTimeSpan = System.TimeSpan;
 namespace ScamEscape.Tray.Services;
 
 /// <summary>
@@ -27,12 +26,12 @@ internal static class ServiceLink
 	/// <summary>
 	/// A null timeout is handed to IpcClient unchanged, so whatever default it applies is used.
 	/// </summary>
-	public static Task<IpcResponse> Send(IpcRequest request, IpcTimeSpan? timeout = null) => IpcClient.SendAsync(request, timeout);
+	public static Task<IpcResponse> Send(IpcRequest request, TimeSpan? timeout = null) => IpcClient.SendAsync(request, timeout);
 
 	/// <summary>Asks the service what it's doing, and remembers the answer.</summary>
 	public static async Task<StatusData?> RefreshAsync ()
 	{
-		var response = await IpcClient.SendAsync(new IpcRequest { Cmd = "status" }, IpcTimeSpan.FromSeconds(3));
+		var response = await IpcClient.SendAsync(new IpcRequest { Cmd = "status" }, TimeSpan.FromSeconds(3));
 		// A reply that reached the service but came back not Ok counts the same as no reply:
 		// Connected turns false.
 		_status = response.Ok ? response.Status : null;
@@ -59,7 +58,7 @@ internal static class ServiceLink
 		// restart isn't cut off as a failure.
 		var response = await Tray.Windows.BusyWindow.While(
 			"Turning the internet back on… This can take up to half a minute.",
-			() => IpcClient.SendAsync(new IpcRequest { Cmd = "networkOn" }, IpcTimeSpan.FromSeconds(60)));
+			() => IpcClient.SendAsync(new IpcRequest { Cmd = "networkOn" }, TimeSpan.FromSeconds(60)));
 
 		if (response.Ok)
 		{
@@ -80,7 +79,7 @@ internal static class ServiceLink
 
 	/// <summary>Asks the service to send an alert.</summary>
 	public static Task<IpcResponse> Alert(Core.Alerts.AlertType type, string? detail = null)
-		=> IpcClient.SendAsync(new IpcRequest { Cmd = "sendAlert", AlertType = type, Detail = detail }, IpcTimeSpan.FromSeconds(15));
+		=> IpcClient.SendAsync(new IpcRequest { Cmd = "sendAlert", AlertType = type, Detail = detail }, TimeSpan.FromSeconds(15));
 
 	/// <summary>The IDs of the trusted tools, for deciding whether a flagged tool is approved.</summary>
 	public static HashSet<string> TrustedToolIds()

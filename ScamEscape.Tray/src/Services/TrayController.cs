@@ -18,7 +18,7 @@ using ScamEscape.Core.Ipc;
 using ScamEscape.Core.Native;
 using ScamEscape.Tray.Native;
 using ScamEscape.Tray.Windows;
-using IpcTimeSpan = System.TimeSpan;
+
 namespace ScamEscape.Tray.Services;
 
 /// <summary>
@@ -365,7 +365,7 @@ internal sealed class TrayController : IDisposable
 			" back on. Only do this once you know the computer is safe.",
 			async pin =>
 			{
-				var response = await ServiceLink.Send(new IpcRequest { Cmd = "restoreTrustedTools", Pin = pin }, IpcTimeSpan.FromSeconds(60));
+				var response = await ServiceLink.Send(new IpcRequest { Cmd = "restoreTrustedTools", Pin = pin }, TimeSpan.FromSeconds(60));
 				// Captured from inside the PIN callback, since PinWindow only returns the PIN that
 				// was typed.
 				result = response.Ok ? response.Message : null;
