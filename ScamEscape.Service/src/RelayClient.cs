@@ -319,10 +319,10 @@ public sealed class RelayClient(ProtectionStore store, ILogger<RelayClient> log)
         var offline = DateTimeOffset.UtcNow - at;
         // Minutes are rounded down. An alert held 1 min 59 s sends null, and one held 2 min 59 s
         // sends 2.
-        int? issued = (int)Math.Floor(offline.TotalMinutes) >= 2
+        int? minutesAgo = (int)Math.Floor(offline.TotalMinutes) >= 2
             ? (int)Math.Floor(offline.TotalMinutes)
             : null;
-        var payload = new AlertPayload(type, store.Settings.PcNickname, detail, at, issued);
+        var payload = new AlertPayload(type, store.Settings.PcNickname, detail, at, minutesAgo);
         try
         {
             using HttpRequestMessage? request = Authorized(HttpMethod.Post, "/v1/alerts", payload);

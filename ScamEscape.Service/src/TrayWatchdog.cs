@@ -4,7 +4,7 @@ namespace ScamEscape.Service;
 /// Keeps the tray app running for the protected user. ScamEscape exists to
 /// protect THAT person, so the tray app must be running in their session —
 /// and it must NEVER be a way to switch protection off. The tray's only
-/// sanctioned exit is <see cref="ScamEscape.Service.IpcServer"/> UiExitAllow
+/// sanctioned exit is the allowExit request to <see cref="CommandHandler"/>
 /// (password-gated); any OTHER tray disappearance the service did not ask
 /// for — Task Manager end task, a crash — gets the app restarted.
 /// </summary>

@@ -323,15 +323,15 @@ internal sealed class ProtectionMonitor
         // If the foreground window has gone, pid is 0 and GetProcessById throws, ending in the
         // return below.
         Win32.GetWindowThreadProcessId(fg, out uint pid);
-        string? reason = null;
+        string? processName = null;
         try
         {
             using var p = Process.GetProcessById((int)pid);
-            reason = p.ProcessName;
+            processName = p.ProcessName;
         }
         catch (ArgumentException) { }
         // Ignores the shortcut unless a browser had focus.
-        if (reason is null || BrowserCatalog.MatchProcess(reason) is null) return;
+        if (processName is null || BrowserCatalog.MatchProcess(processName) is null) return;
 
         // Only warn when the shortcut was pressed on a bank page.
         var title = Win32.GetWindowText(fg);
