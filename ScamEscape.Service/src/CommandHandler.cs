@@ -2,6 +2,7 @@ using System.Reflection;
 using Microsoft.Extensions.Logging;
 using ScamEscape.Core.Alerts;
 using ScamEscape.Core.Catalog;
+using ScamEscape.Core.Detection;
 using ScamEscape.Core.Ipc;
 using ScamEscape.Core.Security;
 using ScamEscape.Core.Settings;
@@ -141,7 +142,7 @@ public sealed class CommandHandler
                 var pinError = pins.Authorize(r.Pin);
                 if (pinError != null) return IpcResponse.Fail(pinError);
                 if (store.Settings.PinHash == null) return IpcResponse.Fail("Set up a family PIN first.");
-                if (r.ToolId == null || (catalog.GetById(r.ToolId) == null && r.ToolId != "rdp"))
+                if (r.ToolId == null || (catalog.GetById(r.ToolId) == null && r.ToolId != RemoteSessionAssessor.RdpToolId))
                     return IpcResponse.Fail("Unknown program");
                 if (r.Minutes is < 0 or > 60 * 24 * 365) return IpcResponse.Fail("Pick a shorter time.");
                 var until = r.Minutes is > 0 ? DateTimeOffset.UtcNow.AddMinutes(r.Minutes.Value) : (DateTimeOffset?)null;
@@ -268,7 +269,7 @@ public sealed class CommandHandler
         catch (Exception ex)
         {
             log.LogWarning("Escape alert failed: {Error}", ex.Message);
-            alert = new AlertReport("failed", 0, relay.PendingCount);
+            alert = new AlertReport(AlertReport.Failed, 0, relay.PendingCount);
         }
 
         if (store.Settings.CutInternetOnEscape)
@@ -277,7 +278,7 @@ public sealed class CommandHandler
             catch (Exception ex) { log.LogError(ex, "Could not turn the internet off"); }
         }
 
-        return new EscapeResult(stopped, network.IsOffByUs, alert.Outcome == "sent", alert);
+        return new EscapeResult(stopped, network.IsOffByUs, alert.Outcome == AlertReport.Sent, alert);
     }
 
     /// Only names of known remote-control programs ride along with an alert;

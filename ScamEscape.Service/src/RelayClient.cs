@@ -134,7 +134,7 @@ public sealed class RelayClient(ProtectionStore store, ILogger<RelayClient> log)
         // The contact count is taken before the set-up check, so a notSetUp report still says how
         // many verified contacts exist.
         int contacts = store.Settings.Contacts.Count(c => c.Verified);
-        if (!AlertsSetUp) return new AlertReport("notSetUp", contacts, 0);
+        if (!AlertsSetUp) return new AlertReport(AlertReport.NotSetUp, contacts, 0);
 
         // One cancellation for the WHOLE attempt: the deadline also bounds the wait for a
         // send already in flight.
@@ -204,7 +204,7 @@ public sealed class RelayClient(ProtectionStore store, ILogger<RelayClient> log)
         // The pending count covers every queued alert, not just this one.
         int stillPending = store.State.PendingAlerts.Count;
         log.LogInformation("Escape alerts: delivered={Delivered}, still queued={Pending}", delivered, stillPending);
-        return new AlertReport(delivered ? "sent" : "failed", contacts, stillPending);
+        return new AlertReport(delivered ? AlertReport.Sent : AlertReport.Failed, contacts, stillPending);
     }
 
     private async Task<bool> SendCoreAsync(AlertType type, string? detail, CancellationToken ct)

@@ -53,7 +53,7 @@ public sealed class TrayWatchdog(ILogger<TrayWatchdog> log) : BackgroundService
     {
         var active = SessionLauncher.ActiveUserSessions();
         var running = System.Diagnostics.Process
-            .GetProcessesByName(Path.GetFileNameWithoutExtension("ScamEscape.exe"))
+            .GetProcessesByName(Path.GetFileNameWithoutExtension(TrayPath))
             .Select(p => { using (p) return p.SessionId; })
             .ToHashSet();
 

@@ -132,7 +132,7 @@ internal sealed class EscapeFlow
             var alerts = (await ServiceLink.Send(new IpcRequest { Cmd = "escapeAlerts" },
                 timeout: TimeSpan.FromSeconds(45))).Alerts;
 
-            if (alerts?.Outcome == "sent")
+            if (alerts?.Outcome == AlertReport.Sent)
             {
                 var who = alerts.Contacts == 1 ? "Your family member has" : "Your family has";
                 window.Set(2, "✓", who + " been told");
@@ -140,7 +140,7 @@ internal sealed class EscapeFlow
                 if (alerts.PendingLeft > 0)
                     summary.Add("• Some earlier alerts will be sent once the internet is back on.");
             }
-            else if (alerts?.Outcome == "notSetUp")
+            else if (alerts?.Outcome == AlertReport.NotSetUp)
             {
                 window.Set(2, "–", "Family alerts aren’t set up");
             }

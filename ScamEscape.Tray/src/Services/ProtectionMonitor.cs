@@ -408,7 +408,7 @@ internal sealed class ProtectionMonitor
     private string OnlyYou()
     {
         // Uses the state the bar shows, so before activation the "rdp" case is never passed.
-        var detail = CaptureShield.OnlyYouCanSee(_last.ToolIds.Contains("rdp"));
+        var detail = CaptureShield.OnlyYouCanSee(_last.ToolIds.Contains(RemoteSessionAssessor.RdpToolId));
         return string.IsNullOrEmpty(detail) ? "" : "\n\n" + detail;
     }
 
@@ -420,13 +420,13 @@ internal sealed class ProtectionMonitor
     private async Task DisconnectLiveAsync()
     {
         // "rdp" is plain Remote Desktop with no process to stop, so it is not sent to the service.
-        var stoppable = _last.ToolIds.Where(id => id != "rdp").ToList();
+        var stoppable = _last.ToolIds.Where(id => id != RemoteSessionAssessor.RdpToolId).ToList();
         if (stoppable.Count > 0)
         {
             await DisconnectAsync(stoppable);
             // When nothing but "rdp" was connected, this falls through straight to the Remote
             // Desktop advice.
-            if (!_last.ToolIds.Contains("rdp")) return;
+            if (!_last.ToolIds.Contains(RemoteSessionAssessor.RdpToolId)) return;
         }
 
         Log.Warn("Disconnect pressed during a Remote Desktop session");

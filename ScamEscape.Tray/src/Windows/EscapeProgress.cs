@@ -42,9 +42,8 @@ public sealed class EscapeProgress : Window
             "Let your family know",
             "Turn the internet off",
         };
-        // The loop bound of 4 must match the length of the array fields and of the lines array, or
-        // rows go missing or indexing throws.
-        for (var i = 0; i < 4; i++)
+        // One row per line; lines must not outgrow the array fields, or indexing throws.
+        for (var i = 0; i < lines.Length; i++)
         {
             var row = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
             _marks[i] = new TextBlock { Text = "○", FontSize = 24, Width = 40, FontWeight = FontWeights.Bold, Foreground = (Brush)FindResource("Muted") };
