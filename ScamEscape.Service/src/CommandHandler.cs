@@ -40,20 +40,20 @@ public sealed class CommandHandler
     {
         switch (r.Cmd)
         {
-            case "status":
+            case IpcCommands.Status:
                 return new IpcResponse { Ok = true, Status = BuildStatus() };
 
-            case "escape":
+            case IpcCommands.Escape:
                 return new IpcResponse { Ok = true, Escape = await EscapeAsync(ct) };
 
-            case "escapeAlerts":   // only tells the family; nothing is stopped
+            case IpcCommands.EscapeAlerts:   // only tells the family; nothing is stopped
             {
                 log.LogWarning("ESCAPE: telling the family");
                 var report = await relay.DeliverEverythingAsync(Core.Alerts.AlertType.EscapePressed, FamilyAlertDeadline, ct);
                 return new IpcResponse { Ok = true, Alerts = report };
             }
 
-            case "saveSettings":
+            case IpcCommands.SaveSettings:
             {
                 var pinError = pins.Authorize(r.Pin);   // nobody switches ScamEscape off while a scammer's watching
                 if (pinError != null) return IpcResponse.Fail(pinError);
@@ -77,7 +77,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success("Settings saved.");
             }
 
-            case "addContact":
+            case IpcCommands.AddContact:
             {
                 var pinError = pins.Authorize(r.Pin);
                 if (pinError != null) return IpcResponse.Fail(pinError);
@@ -87,7 +87,7 @@ public sealed class CommandHandler
                 return error == null ? IpcResponse.Success(contact.Id) : IpcResponse.Fail(error);
             }
 
-            case "verifyContact":
+            case IpcCommands.VerifyContact:
             {
                 var pinError = pins.Authorize(r.Pin);
                 if (pinError != null) return IpcResponse.Fail(pinError);
@@ -97,7 +97,7 @@ public sealed class CommandHandler
                 return error == null ? IpcResponse.Success() : IpcResponse.Fail(error);
             }
 
-            case "removeContact":
+            case IpcCommands.RemoveContact:
             {
                 var pinError = pins.Authorize(r.Pin);
                 if (pinError != null) return IpcResponse.Fail(pinError);
@@ -106,7 +106,7 @@ public sealed class CommandHandler
                 return error == null ? IpcResponse.Success() : IpcResponse.Fail(error);
             }
 
-            case "activate":
+            case IpcCommands.Activate:
             {
                 if (store.Settings.PinHash == null) return IpcResponse.Fail("Set up a family PIN first.");
                 var pinError = pins.Authorize(r.Pin);
@@ -116,7 +116,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success();
             }
 
-            case "helperView":   // the family lets a remote helper see ScamEscape for a while
+            case IpcCommands.HelperView:   // the family lets a remote helper see ScamEscape for a while
             {
                 if (!store.Settings.IsActivated) return IpcResponse.Success();
                 var pinError = pins.Authorize(r.Pin);
@@ -127,7 +127,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success();
             }
 
-            case "endHelperView":
+            case IpcCommands.EndHelperView:
             {
                 if (store.Settings.HelperViewUntil is { })
                 {
@@ -137,7 +137,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success();
             }
 
-            case "trustTool":      // "I'm using this remote helper today" — PIN
+            case IpcCommands.TrustTool:      // "I'm using this remote helper today" — PIN
             {
                 var pinError = pins.Authorize(r.Pin);
                 if (pinError != null) return IpcResponse.Fail(pinError);
@@ -157,7 +157,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success();
             }
 
-            case "untrustTool":
+            case IpcCommands.UntrustTool:
             {
                 var pinError = pins.Authorize(r.Pin);
                 if (pinError != null) return IpcResponse.Fail(pinError);
@@ -165,7 +165,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success();
             }
 
-            case "restoreTrustedTools":   // put back anything that was switched off while it was trusted
+            case IpcCommands.RestoreTrustedTools:   // put back anything that was switched off while it was trusted
             {
                 if (store.Settings.PinHash == null) return IpcResponse.Fail("Set up a family PIN first.");
                 var pinError = pins.Authorize(r.Pin);
@@ -185,7 +185,7 @@ public sealed class CommandHandler
                     : IpcResponse.Fail($"Couldn't turn {string.Join(", ", stillOff)} back on. Restart the computer and try again.");
             }
 
-            case "allowExit":
+            case IpcCommands.AllowExit:
             {
                 var pinError = pins.Authorize(r.Pin);
                 if (pinError != null) return IpcResponse.Fail(pinError);
@@ -193,7 +193,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success();
             }
 
-            case "stopRemoteTools":
+            case IpcCommands.StopRemoteTools:
             {
                 var stopped = stopper.Stop(r.ToolIds, r.ToolIds is { Count: > 0 } ? store.ActiveTrustedToolIds() : null);
                 if (stopped.Count == 0 && stopper.LastFailures.Count > 0)
@@ -201,7 +201,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success(string.Join(", ", stopped));
             }
 
-            case "networkOff":
+            case IpcCommands.NetworkOff:
                 try
                 {
                     var cut = network.TurnOff();
@@ -213,14 +213,14 @@ public sealed class CommandHandler
                     return IpcResponse.Fail("Couldn't turn the internet off.");
                 }
 
-            case "networkOn":
+            case IpcCommands.NetworkOn:
                 var (restored, failed) = network.TurnOn();
                 alertRetry.Nudge();
                 return failed == 0
                     ? IpcResponse.Success(restored.ToString())
                     : IpcResponse.Fail($"{failed} network adapter(s) could not be turned back on.");
 
-            case "setPin":
+            case IpcCommands.SetPin:
             {
                 var authError = pins.Authorize(r.Pin);
                 if (authError != null) return IpcResponse.Fail(authError);
@@ -231,7 +231,7 @@ public sealed class CommandHandler
                 return IpcResponse.Success("PIN saved.");
             }
 
-            case "verifyPin":
+            case IpcCommands.VerifyPin:
                 return pins.Check(r.Pin) switch
                 {
                     PinGuard.Result.Ok => IpcResponse.Success(),
@@ -240,7 +240,7 @@ public sealed class CommandHandler
                     _ => IpcResponse.Fail("That PIN isn't right."),
                 };
 
-            case "sendAlert":
+            case IpcCommands.SendAlert:
             {
                 if (r.AlertType is not { } type) return IpcResponse.Fail("Missing alert type");
                 if (type == AlertType.ProtectionSettingsChanged)

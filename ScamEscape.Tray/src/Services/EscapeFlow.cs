@@ -53,7 +53,7 @@ internal sealed class EscapeFlow
             window.Set(1, "…", "Closing your web browsers");
 
             // They are independent, so start them both at once.
-            var stopping = ServiceLink.Send(new IpcRequest { Cmd = "stopRemoteTools" },
+            var stopping = ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.StopRemoteTools },
                 timeout: TimeSpan.FromSeconds(40));
             var closingBrowsers = BrowserCloser.CloseAllAsync();
 
@@ -129,7 +129,7 @@ internal sealed class EscapeFlow
             window.Set(2, "…", "Letting your family know (this can take up to 30 seconds)");
             // The 45-second timeout is longer than the 30 seconds the user is told, which gives
             // the service time to finish and reply. A null Alerts counts as not delivered.
-            var alerts = (await ServiceLink.Send(new IpcRequest { Cmd = "escapeAlerts" },
+            var alerts = (await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.EscapeAlerts },
                 timeout: TimeSpan.FromSeconds(45))).Alerts;
 
             if (alerts?.Outcome == AlertReport.Sent)
@@ -155,7 +155,7 @@ internal sealed class EscapeFlow
             if (ServiceLink.Status?.CutInternetOnEscape ?? true)
             {
                 window.Set(3, "…", "Turning the internet off");
-                var off = await ServiceLink.Send(new IpcRequest { Cmd = "networkOff" }, timeout: TimeSpan.FromSeconds(60));
+                var off = await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.NetworkOff }, timeout: TimeSpan.FromSeconds(60));
                 // The reply message is read as a count of disabled adapters. Anything that is not
                 // a number becomes -1, which counts as "nothing disabled".
                 if (!int.TryParse(off.Message, out var disabled)) disabled = -1;

@@ -443,7 +443,7 @@ internal sealed class ProtectionMonitor
     public async Task DisconnectAsync(List<string>? toolIds = null)
     {
         var response = await ServiceLink.Send(
-            new IpcRequest { Cmd = "stopRemoteTools", ToolIds = toolIds },
+            new IpcRequest { Cmd = IpcCommands.StopRemoteTools, ToolIds = toolIds },
             TimeSpan.FromSeconds(30));
         // On success Message holds the stopped tool names; empty means nothing was running.
         var names = response.Ok ? response.Message : null;
@@ -502,7 +502,7 @@ internal sealed class ProtectionMonitor
                 {
                     var r = await ServiceLink.Send(new IpcRequest
                     {
-                        Cmd = "trustTool",
+                        Cmd = IpcCommands.TrustTool,
                         Pin = pin,
                         ToolId = id,
                         Minutes = int.Parse(minutes),

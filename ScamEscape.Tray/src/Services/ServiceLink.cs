@@ -31,7 +31,7 @@ internal static class ServiceLink
 	/// <summary>Asks the service what it's doing, and remembers the answer.</summary>
 	public static async Task<StatusData?> RefreshAsync ()
 	{
-		var response = await IpcClient.SendAsync(new IpcRequest { Cmd = "status" }, TimeSpan.FromSeconds(3));
+		var response = await IpcClient.SendAsync(new IpcRequest { Cmd = IpcCommands.Status }, TimeSpan.FromSeconds(3));
 		// A reply that reached the service but came back not Ok counts the same as no reply:
 		// Connected turns false.
 		_status = response.Ok ? response.Status : null;
@@ -58,7 +58,7 @@ internal static class ServiceLink
 		// restart isn't cut off as a failure.
 		var response = await Tray.Windows.BusyWindow.While(
 			"Turning the internet back on… This can take up to half a minute.",
-			() => IpcClient.SendAsync(new IpcRequest { Cmd = "networkOn" }, TimeSpan.FromSeconds(60)));
+			() => IpcClient.SendAsync(new IpcRequest { Cmd = IpcCommands.NetworkOn }, TimeSpan.FromSeconds(60)));
 
 		if (response.Ok)
 		{
@@ -79,7 +79,7 @@ internal static class ServiceLink
 
 	/// <summary>Asks the service to send an alert.</summary>
 	public static Task<IpcResponse> Alert(Core.Alerts.AlertType type, string? detail = null)
-		=> IpcClient.SendAsync(new IpcRequest { Cmd = "sendAlert", AlertType = type, Detail = detail }, TimeSpan.FromSeconds(15));
+		=> IpcClient.SendAsync(new IpcRequest { Cmd = IpcCommands.SendAlert, AlertType = type, Detail = detail }, TimeSpan.FromSeconds(15));
 
 	/// <summary>The IDs of the trusted tools, for deciding whether a flagged tool is approved.</summary>
 	public static HashSet<string> TrustedToolIds()

@@ -321,7 +321,7 @@ internal sealed class TrayController : IDisposable
 			"computer see ScamEscape for one hour. It hides itself again after that.",
 			async pin =>
 			{
-				var response = await ServiceLink.Send(new IpcRequest { Cmd = "helperView", Pin = pin });
+				var response = await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.HelperView, Pin = pin });
 				// A null return tells PinWindow the PIN was accepted; any error text is shown and
 				// the prompt stays open.
 				return response.Ok ? null : response.Error;
@@ -365,7 +365,7 @@ internal sealed class TrayController : IDisposable
 			" back on. Only do this once you know the computer is safe.",
 			async pin =>
 			{
-				var response = await ServiceLink.Send(new IpcRequest { Cmd = "restoreTrustedTools", Pin = pin }, TimeSpan.FromSeconds(60));
+				var response = await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.RestoreTrustedTools, Pin = pin }, TimeSpan.FromSeconds(60));
 				// Captured from inside the PIN callback, since PinWindow only returns the PIN that
 				// was typed.
 				result = response.Ok ? response.Message : null;
@@ -383,7 +383,7 @@ internal sealed class TrayController : IDisposable
 
 	private static async Task HideFromHelperAsync ()
 	{
-		await ServiceLink.Send(new IpcRequest { Cmd = "endHelperView" });
+		await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.EndHelperView });
 		await ServiceLink.RefreshAsync();
 	}
 
@@ -404,7 +404,7 @@ internal sealed class TrayController : IDisposable
 		{
 			pin = PinWindow.Ask("Family member: type the family PIN to change settings.", async p =>
 			{
-				var response = await ServiceLink.Send(new IpcRequest { Cmd = "verifyPin", Pin = p });
+				var response = await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.VerifyPin, Pin = p });
 				return response.Ok ? null : response.Error;
 			});
 			if (pin is null)
@@ -438,7 +438,7 @@ internal sealed class TrayController : IDisposable
 					"Turning ScamEscape off leaves this computer unprotected. Family member: type the family PIN.",
 					async p =>
 					{
-						var response = await ServiceLink.Send(new IpcRequest { Cmd = "allowExit", Pin = p });
+						var response = await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.AllowExit, Pin = p });
 						return response.Ok ? null : response.Error;
 					});
 				if (entered is null)
@@ -450,7 +450,7 @@ internal sealed class TrayController : IDisposable
 			{
 				// With no PIN set, exit is still announced to the service, with a short timeout so
 				// closing isn't held up.
-				await ServiceLink.Send(new IpcRequest { Cmd = "allowExit" }, TimeSpan.FromSeconds(5));
+				await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.AllowExit }, TimeSpan.FromSeconds(5));
 			}
 		}
 

@@ -278,7 +278,7 @@ public partial class RemoteCheckWindow : Window
             async p =>
             {
                 IpcResponse response = await ServiceLink.Send(
-                    new IpcRequest { Cmd = "trustTool", Pin = p, ToolId = tool.Id, Minutes = 0 });
+                    new IpcRequest { Cmd = IpcCommands.TrustTool, Pin = p, ToolId = tool.Id, Minutes = 0 });
                 // Returning null accepts the PIN. Otherwise the service's error text goes back to
                 // the PIN window.
                 return response.Ok ? null : response.Error;
@@ -306,7 +306,7 @@ public partial class RemoteCheckWindow : Window
         TurnOffButton.IsEnabled = false;
         // Allows the service up to 30 seconds to stop the programs. The button stays disabled
         // meanwhile so the request cannot be sent twice.
-        IpcResponse response = await ServiceLink.Send(new IpcRequest { Cmd = "stopRemoteTools" }, TimeSpan.FromSeconds(30));
+        IpcResponse response = await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.StopRemoteTools }, TimeSpan.FromSeconds(30));
         // Re-enabled whatever the outcome, so the user can try again after a failure.
         TurnOffButton.IsEnabled = true;
 

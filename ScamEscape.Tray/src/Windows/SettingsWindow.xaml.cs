@@ -66,11 +66,11 @@ public partial class SettingsWindow : Window
                 var code = new TextBox { Width = 140, Margin = new Thickness(0, 0, 8, 0) };
                 row.Children.Add(code);
                 row.Children.Add(Button("Confirm code", async () => await Run(
-                    new IpcRequest { Cmd = "verifyContact", Pin = _pin, ContactId = contact.Id, Code = code.Text },
+                    new IpcRequest { Cmd = IpcCommands.VerifyContact, Pin = _pin, ContactId = contact.Id, Code = code.Text },
                     contact.Name + " will get the family alerts.")));
             }
             row.Children.Add(Button("Remove", async () => await Run(
-                new IpcRequest { Cmd = "removeContact", Pin = _pin, ContactId = contact.Id },
+                new IpcRequest { Cmd = IpcCommands.RemoveContact, Pin = _pin, ContactId = contact.Id },
                 contact.Name + " won’t get alerts any more.")));
             ContactList.Children.Add(row);
         }
@@ -93,11 +93,11 @@ public partial class SettingsWindow : Window
                 Margin = new Thickness(0, 0, 12, 0),
             });
             row.Children.Add(Button("Stop trusting", async () => await Run(
-                new IpcRequest { Cmd = "untrustTool", Pin = _pin, ToolId = trusted.ToolId },
+                new IpcRequest { Cmd = IpcCommands.UntrustTool, Pin = _pin, ToolId = trusted.ToolId },
                 name + " isn’t trusted any more.")));
             if (status.DisabledToolIds.Contains(trusted.ToolId))
                 row.Children.Add(Button("Turn it back on", async () => await Run(
-                    new IpcRequest { Cmd = "restoreTrustedTools", Pin = _pin, ToolId = trusted.ToolId },
+                    new IpcRequest { Cmd = IpcCommands.RestoreTrustedTools, Pin = _pin, ToolId = trusted.ToolId },
                     name + " can be used to help again.", TimeSpan.FromSeconds(60))));
             TrustedList.Children.Add(row);
         }
@@ -134,7 +134,7 @@ public partial class SettingsWindow : Window
     private async void SavePin_Click(object sender, RoutedEventArgs e)
     {
         string newPin = NewPin.Password;
-        var response = await Run(new IpcRequest { Cmd = "setPin", Pin = _pin, NewPin = newPin }, "The family PIN is saved.");
+        var response = await Run(new IpcRequest { Cmd = IpcCommands.SetPin, Pin = _pin, NewPin = newPin }, "The family PIN is saved.");
         // Later requests need the new PIN.
         if (response.Ok) _pin = newPin;
         NewPin.Clear();
@@ -143,7 +143,7 @@ public partial class SettingsWindow : Window
     private async void SaveSettings_Click(object sender, RoutedEventArgs e) =>
         await Run(new IpcRequest
         {
-            Cmd = "saveSettings",
+            Cmd = IpcCommands.SaveSettings,
             Pin = _pin,
             Settings = new SettingsUpdate(Nickname.Text, CutInternet.IsChecked, AlertsOn.IsChecked,
                 RelayUrl.Text.Trim(), AlternateKey.Text.Trim(), HelperName.Text, HelperPhone.Text),
@@ -154,7 +154,7 @@ public partial class SettingsWindow : Window
         string address = ContactAddress.Text.Trim();
         var response = await Run(new IpcRequest
         {
-            Cmd = "addContact",
+            Cmd = IpcCommands.AddContact,
             Pin = _pin,
             Name = ContactName.Text,
             Kind = address.Contains('@') ? "email" : "sms",
@@ -169,14 +169,14 @@ public partial class SettingsWindow : Window
 
     private async void TestAlert_Click(object sender, RoutedEventArgs e)
     {
-        var response = await ServiceLink.Send(new IpcRequest { Cmd = "sendAlert", Pin = _pin, AlertType = Core.Alerts.AlertType.Test });
+        var response = await ServiceLink.Send(new IpcRequest { Cmd = IpcCommands.SendAlert, Pin = _pin, AlertType = Core.Alerts.AlertType.Test });
         Show(response.Ok
             ? "Test alert sent. Your family should get it within a minute."
             : "The test alert wasn’t sent: " + response.Error + ". Check that a contact is confirmed and ScamEscape is activated.", response.Ok);
     }
 
     private async void Activate_Click(object sender, RoutedEventArgs e) =>
-        await Run(new IpcRequest { Cmd = "activate", Pin = _pin },
+        await Run(new IpcRequest { Cmd = IpcCommands.Activate, Pin = _pin },
             "ScamEscape is switched on. It now hides itself from remote-control programs.");
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
