@@ -49,7 +49,7 @@ public sealed class CommandHandler
             case IpcCommands.EscapeAlerts:   // only tells the family; nothing is stopped
             {
                 log.LogWarning("ESCAPE: telling the family");
-                var report = await relay.DeliverEverythingAsync(Core.Alerts.AlertType.EscapePressed, FamilyAlertDeadline, ct);
+                var report = await relay.DeliverEverythingAsync(AlertType.EscapePressed, FamilyAlertDeadline, ct);
                 return new IpcResponse { Ok = true, Alerts = report };
             }
 
@@ -265,7 +265,7 @@ public sealed class CommandHandler
         catch (Exception ex) { log.LogError(ex, "Stopping remote tools failed"); stopped = new(); }
 
         AlertReport alert;
-        try { alert = await relay.DeliverEverythingAsync(Core.Alerts.AlertType.EscapePressed, FamilyAlertDeadline, ct); }
+        try { alert = await relay.DeliverEverythingAsync(AlertType.EscapePressed, FamilyAlertDeadline, ct); }
         catch (Exception ex)
         {
             log.LogWarning("Escape alert failed: {Error}", ex.Message);

@@ -44,9 +44,9 @@ static class Program
             return 0;
         }
 
-            // Only calls with no recognised first argument get past here and run as the Windows
-            // service.
-            var builder = Host.CreateApplicationBuilder(args);
+        // Only calls with no recognised first argument get past here and run as the Windows
+        // service.
+        var builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(o => o.ServiceName = "ScamEscapeService");
         if (OperatingSystem.IsWindows())
             builder.Logging.AddEventLog(o => o.SourceName = "ScamEscape");

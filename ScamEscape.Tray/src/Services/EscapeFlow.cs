@@ -3,7 +3,6 @@ using ScamEscape.Core.Catalog;
 using ScamEscape.Core.Detection;
 using ScamEscape.Core.Ipc;
 using ScamEscape.Tray.Windows;
-using ScamEscape.Tray.Services;
 
 namespace ScamEscape.Tray.Services;
 

@@ -465,8 +465,7 @@ internal sealed class ProtectionMonitor
     {
         // Already-trusted tools are left out; if all are trusted, TrustTools does nothing.
         var ids = a.ToolIds.Where(id => !ServiceLink.TrustedToolIds().Contains(id)).ToList();
-        var names = a.ToolNames.ToList();
-        TrustTools(ids, names);
+        TrustTools(ids, a.ToolNames);
     }
 
     /// <summary>Trust these remote tools (after asking how long), with the family PIN.</summary>
